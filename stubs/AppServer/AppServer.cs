@@ -56,9 +56,13 @@ namespace AppServer
 
         #region Base de datos
 
+        /// <summary>
+        /// Under Mono, ServiceHost.Open leaves an ambient transaction on the thread that opened it;
+        /// Enlist=false keeps each statement committing on its own.
+        /// </summary>
         private static SqliteConnection Conectar()
         {
-            SqliteConnection conexion = new SqliteConnection("Data Source=" + g_baseDatos);
+            SqliteConnection conexion = new SqliteConnection("Data Source=" + g_baseDatos + ";Enlist=false");
             conexion.Open();
             return conexion;
         }
