@@ -42,10 +42,7 @@ namespace AppServer
             g_baseDatos = Path.GetFullPath(baseDatos);
             g_usuario = usuario;
             g_clave = clave;
-            using (SqliteConnection conexion = Conectar())
-            {
-                Comando(conexion, "CREATE TABLE IF NOT EXISTS bitacora (usuario, empresa, metodo, datos)").ExecuteNonQuery();
-            }
+            Ejecutar("CREATE TABLE IF NOT EXISTS bitacora (usuario, empresa, metodo, datos)", null, comando => comando.ExecuteNonQuery());
             ServiceHost host = new ServiceHost(typeof(ServidorAplicacion));
             host.AddServiceEndpoint(typeof(IAppServerService), new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:" + puerto + "/IAppServerService");
             host.Open();
@@ -57,35 +54,50 @@ namespace AppServer
         #region Base de datos
 
         /// <summary>
-        /// Under Mono, ServiceHost.Open leaves an ambient transaction on the thread that opened it;
-        /// Enlist=false keeps each statement committing on its own.
+        /// Runs uso on the statement, with the values bound in order to its ? placeholders, and
+        /// then disposes the command and its connection: Mono's SQLite provider only closes a
+        /// connection whose commands are disposed. Under Mono, ServiceHost.Open leaves an ambient
+        /// transaction on the thread that opened it; Enlist=false keeps each statement committing
+        /// on its own.
         /// </summary>
-        private static SqliteConnection Conectar()
+        private static T Ejecutar<T>(string sql, object[] valores, Func<SqliteCommand, T> uso)
         {
-            SqliteConnection conexion = new SqliteConnection("Data Source=" + g_baseDatos + ";Enlist=false");
-            conexion.Open();
-            return conexion;
+            using (SqliteConnection conexion = new SqliteConnection("Data Source=" + g_baseDatos + ";Enlist=false"))
+            using (SqliteCommand comando = new SqliteCommand(sql, conexion))
+            {
+                conexion.Open();
+                foreach (object valor in valores ?? new object[0])
+                {
+                    comando.Parameters.Add(new SqliteParameter { Value = valor });
+                }
+                return uso(comando);
+            }
         }
 
         /// <summary>
-        /// The values are bound in order to the ? placeholders of the statement.
+        /// Each row as an object[] of its values, DBNull given as null.
         /// </summary>
-        private static SqliteCommand Comando(SqliteConnection conexion, string sql, params object[] valores)
+        private static List<object> Filas(SqliteCommand comando)
         {
-            SqliteCommand comando = new SqliteCommand(sql, conexion);
-            foreach (object valor in valores ?? new object[0])
+            List<object> filas = new List<object>();
+            using (SqliteDataReader lector = comando.ExecuteReader())
             {
-                comando.Parameters.Add(new SqliteParameter { Value = valor });
+                while (lector.Read())
+                {
+                    object[] fila = new object[lector.FieldCount];
+                    lector.GetValues(fila);
+                    filas.Add(fila.Select(valor => valor is DBNull ? null : valor).ToArray());
+                }
             }
-            return comando;
+            return filas;
         }
 
         /// <summary>
         /// A provider is a table of the database; its name, quoted, is returned.
         /// </summary>
-        private static string Tabla(SqliteConnection conexion, string proveedor)
+        private static string Tabla(string proveedor)
         {
-            if (Convert.ToInt32(Comando(conexion, "SELECT count(*) FROM sqlite_master WHERE type = 'table' AND name = ?", proveedor).ExecuteScalar()) == 0)
+            if (Ejecutar("SELECT count(*) FROM sqlite_master WHERE type = 'table' AND name = ?", new object[] { proveedor }, comando => Convert.ToInt32(comando.ExecuteScalar())) == 0)
             {
                 throw new FaultException("Proveedor desconocido: " + proveedor);
             }
@@ -93,18 +105,24 @@ namespace AppServer
         }
 
         /// <summary>
-        /// The rows of the query, at most maximo of them (-1: all), as a packet: the XML of a
-        /// DataTable with its schema.
+        /// The rows of the query, at most maximo of them (-1: all).
         /// </summary>
-        private static string Paquete(SqliteCommand comando, string proveedor, int maximo, out int filas)
+        private static DataTable Llenar(string sql, object[] valores, string proveedor, int maximo)
         {
             DataTable tabla = new DataTable(proveedor);
-            new SqliteDataAdapter(comando).Fill(tabla);
+            Ejecutar(sql, valores, comando => new SqliteDataAdapter(comando).Fill(tabla));
             while (maximo >= 0 && tabla.Rows.Count > maximo)
             {
                 tabla.Rows.RemoveAt(maximo);
             }
-            filas = tabla.Rows.Count;
+            return tabla;
+        }
+
+        /// <summary>
+        /// A packet: the XML of a DataTable with its schema.
+        /// </summary>
+        private static string Paquete(DataTable tabla)
+        {
             StringWriter texto = new StringWriter();
             tabla.WriteXml(texto, XmlWriteMode.WriteSchema);
             return texto.ToString();
@@ -112,10 +130,7 @@ namespace AppServer
 
         private void Bitacora(string metodo, string datos)
         {
-            using (SqliteConnection conexion = Conectar())
-            {
-                Comando(conexion, "INSERT INTO bitacora (usuario, empresa, metodo, datos) VALUES (?, ?, ?, ?)", usuarioSesion, empresaSesion, metodo, datos).ExecuteNonQuery();
-            }
+            Ejecutar("INSERT INTO bitacora (usuario, empresa, metodo, datos) VALUES (?, ?, ?, ?)", new object[] { usuarioSesion, empresaSesion, metodo, datos }, comando => comando.ExecuteNonQuery());
         }
 
         private void VerificarSesion()
@@ -204,19 +219,10 @@ namespace AppServer
         public int EjecutarSQL(object[] pDataIN, out object[] pDataOUT, out string pStError)
         {
             VerificarSesion();
-            List<object> filas = new List<object>();
+            List<object> filas;
             try
             {
-                using (SqliteConnection conexion = Conectar())
-                using (SqliteDataReader lector = Comando(conexion, (string)pDataIN[0], pDataIN.Skip(1).ToArray()).ExecuteReader())
-                {
-                    while (lector.Read())
-                    {
-                        object[] fila = new object[lector.FieldCount];
-                        lector.GetValues(fila);
-                        filas.Add(fila.Select(valor => valor is DBNull ? null : valor).ToArray());
-                    }
-                }
+                filas = Ejecutar((string)pDataIN[0], pDataIN.Skip(1).ToArray(), Filas);
             }
             catch (SqliteException ex)
             {
@@ -236,27 +242,17 @@ namespace AppServer
         public object AS_GetProviderNames()
         {
             VerificarSesion();
-            List<string> nombres = new List<string>();
-            using (SqliteConnection conexion = Conectar())
-            using (SqliteDataReader lector = Comando(conexion, "SELECT name FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite_%' ORDER BY name").ExecuteReader())
-            {
-                while (lector.Read())
-                {
-                    nombres.Add(lector.GetString(0));
-                }
-            }
-            return string.Join(",", nombres);
+            List<object> tablas = Ejecutar("SELECT name FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite_%' ORDER BY name", null, Filas);
+            return string.Join(",", tablas.Select(fila => ((object[])fila)[0]));
         }
 
         public object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object[] Params, ref object OwnerData)
         {
             VerificarSesion();
-            using (SqliteConnection conexion = Conectar())
-            {
-                string tabla = Tabla(conexion, ProviderName);
-                SqliteCommand comando = string.IsNullOrEmpty(CommandText) ? Comando(conexion, "SELECT * FROM " + tabla) : Comando(conexion, CommandText, Params);
-                return Paquete(comando, ProviderName, Count, out RecsOut);
-            }
+            string tabla = Tabla(ProviderName);
+            DataTable filas = string.IsNullOrEmpty(CommandText) ? Llenar("SELECT * FROM " + tabla, null, ProviderName, Count) : Llenar(CommandText, Params, ProviderName, Count);
+            RecsOut = filas.Rows.Count;
+            return Paquete(filas);
         }
 
         /// <summary>
@@ -266,61 +262,51 @@ namespace AppServer
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
             VerificarSesion();
-            using (SqliteConnection conexion = Conectar())
+            DataSet datos = new DataSet();
+            DataTable tabla = Ejecutar("SELECT * FROM " + Tabla(ProviderName), null, comando =>
             {
-                SqliteDataAdapter adaptador = new SqliteDataAdapter(Comando(conexion, "SELECT * FROM " + Tabla(conexion, ProviderName)));
-                new SqliteCommandBuilder(adaptador);
-                adaptador.ContinueUpdateOnError = true;
-                DataSet datos = new DataSet();
-                DataTable tabla = adaptador.FillSchema(datos, SchemaType.Source, ProviderName)[0];
-                datos.ReadXml(new StringReader((string)Delta), XmlReadMode.DiffGram);
-                adaptador.Update(tabla);
-                DataRow[] errores = tabla.GetErrors();
-                ErrorCount = errores.Length;
-                return ErrorCount == 0 ? null : string.Join("\n", errores.Select(fila => fila.RowError));
-            }
+                using (SqliteDataAdapter adaptador = new SqliteDataAdapter(comando))
+                using (SqliteCommandBuilder constructor = new SqliteCommandBuilder(adaptador))
+                {
+                    adaptador.ContinueUpdateOnError = true;
+                    DataTable cambios = adaptador.FillSchema(datos, SchemaType.Source, ProviderName)[0];
+                    datos.ReadXml(new StringReader((string)Delta), XmlReadMode.DiffGram);
+                    adaptador.Update(cambios);
+                    return cambios;
+                }
+            });
+            DataRow[] errores = tabla.GetErrors();
+            ErrorCount = errores.Length;
+            return ErrorCount == 0 ? null : string.Join("\n", errores.Select(fila => fila.RowError));
         }
 
         public void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData)
         {
             VerificarSesion();
-            using (SqliteConnection conexion = Conectar())
-            {
-                Tabla(conexion, ProviderName);
-                Comando(conexion, CommandText, Params as object[] ?? new object[] { Params }).ExecuteNonQuery();
-            }
+            Tabla(ProviderName);
+            Ejecutar(CommandText, Params as object[] ?? new object[] { Params }, comando => comando.ExecuteNonQuery());
         }
 
         public object AS_GetParams(string ProviderName, ref object OwnerData)
         {
             VerificarSesion();
-            using (SqliteConnection conexion = Conectar())
-            using (SqliteDataReader lector = Comando(conexion, "SELECT * FROM " + Tabla(conexion, ProviderName)).ExecuteReader(CommandBehavior.SchemaOnly))
-            {
-                return string.Join(",", Enumerable.Range(0, lector.FieldCount).Select(lector.GetName));
-            }
+            DataTable tabla = Llenar("SELECT * FROM " + Tabla(ProviderName), null, ProviderName, 0);
+            return string.Join(",", tabla.Columns.Cast<DataColumn>().Select(columna => columna.ColumnName));
         }
 
         public object AS_RowRequest(string ProviderName, object Row, int RequestType, ref object OwnerData)
         {
             VerificarSesion();
-            int filas;
-            using (SqliteConnection conexion = Conectar())
-            {
-                return Paquete(Comando(conexion, "SELECT * FROM " + Tabla(conexion, ProviderName) + " WHERE rowid = ?", Row), ProviderName, 1, out filas);
-            }
+            return Paquete(Llenar("SELECT * FROM " + Tabla(ProviderName) + " WHERE rowid = ?", new object[] { Row }, ProviderName, 1));
         }
 
         public object AS_DataRequest(string ProviderName, object[] Data)
         {
             VerificarSesion();
-            using (SqliteConnection conexion = Conectar())
-            {
-                Tabla(conexion, ProviderName);
-                string consulta = (string)Data[0];
-                object valor = consulta == "" ? null : Comando(conexion, consulta).ExecuteScalar();
-                return valor is DBNull ? null : valor;
-            }
+            Tabla(ProviderName);
+            string consulta = (string)Data[0];
+            object valor = consulta == "" ? null : Ejecutar(consulta, null, comando => comando.ExecuteScalar());
+            return valor is DBNull ? null : valor;
         }
 
         #endregion
