@@ -48,6 +48,7 @@ namespace KNmMadepBD.Tests
             object datos;
             string error;
             Assert.Equal(0, madep.ProgramLogin(new object[] { "admin", "secreto" }, out datos, out error));
+            Assert.Equal(new object[] { "admin" }, datos);
             return madep;
         }
 
@@ -88,12 +89,9 @@ namespace KNmMadepBD.Tests
         [Fact]
         public void LoginDevuelveElUsuarioOElErrorDelServidor()
         {
-            KNmMadep madep = new KNmMadep();
-            madep.Set_Appserver("localhost", puerto);
+            KNmMadep madep = Conectado();
             object datos;
             string error;
-            Assert.Equal(0, madep.ProgramLogin(new object[] { "admin", "secreto" }, out datos, out error));
-            Assert.Equal(new object[] { "admin" }, datos);
             Assert.Equal(1, madep.ProgramLogin(new object[] { "admin", "mala" }, out datos, out error));
             Assert.Equal("Usuario o clave incorrectos", error);
         }
