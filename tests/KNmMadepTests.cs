@@ -52,6 +52,15 @@ namespace KNmMadepBD.Tests
             return madep;
         }
 
+        /// <summary>
+        /// Closes the stand-in and opens it again on the same port and database.
+        /// </summary>
+        private void Reabrir(string clave)
+        {
+            servidor.Close();
+            servidor = ServidorAplicacion.Abrir(puerto, baseDatos, "admin", clave);
+        }
+
         private static object[] Sql(KNmMadep madep, params object[] sentencia)
         {
             object filas;
@@ -193,18 +202,15 @@ namespace KNmMadepBD.Tests
         public void ReconectaYVuelveAEntrar()
         {
             KNmMadep madep = ConClientes(Conectado());
-            servidor.Close();
-            servidor = ServidorAplicacion.Abrir(puerto, baseDatos, "admin", "secreto");
+            Reabrir("secreto");
             Assert.Equal(2, Sql(madep, "SELECT * FROM clientes").Length);
-            servidor.Close();
-            servidor = ServidorAplicacion.Abrir(puerto, baseDatos, "admin", "secreto");
+            Reabrir("secreto");
             object dueno = null;
             object parametros = DBNull.Value;
             int registros;
             madep.AS_GetRecords("clientes", -1, out registros, 0, "", ref parametros, ref dueno);
             Assert.Equal(2, registros);
-            servidor.Close();
-            servidor = ServidorAplicacion.Abrir(puerto, baseDatos, "admin", "otra");
+            Reabrir("otra");
             object salida;
             string error;
             COMException ex = Assert.Throws<COMException>(() => madep.EjecutarSQL(new object[] { "SELECT 1" }, out salida, out error));
