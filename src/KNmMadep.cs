@@ -69,8 +69,12 @@ namespace KNmMadepBD
         {
             g_valueA = valueA;
             g_valueB = valueB;
-            // Replaces the channel without closing the previous one. The values are stored first
+            // The previous channel is aborted, as it may be faulted. The values are stored first
             // so that a later reconnect can use the same target.
+            if (com != null)
+            {
+                ((IClientChannel)com).Abort();
+            }
             com = new ServiceWrapper<ServiceReference.IAppServerService>(valueA, valueB).Channel;
         }
 
@@ -92,8 +96,9 @@ namespace KNmMadepBD
         
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
-            // A dropped connection or a timeout leads to one reconnect and one retry. An exception
-            // from the retry is not caught here, so it reaches the COM caller unwrapped.
+            // A dropped connection leads to one reconnect and one retry, a timeout to a reconnect
+            // only. An exception from the retry is not caught here, so it reaches the COM caller
+            // unwrapped.
             try
             {
                 object AS_ApplyUpdatesRet = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
@@ -115,9 +120,10 @@ namespace KNmMadepBD
             }
             catch (TimeoutException ex)
             {
+                // The updates may have been applied before the reply was lost, so they are not
+                // sent again.
                 InicializaServer();
-                object AS_ApplyUpdatesRet = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                return AS_ApplyUpdatesRet == null ? DBNull.Value : AS_ApplyUpdatesRet;
+                throw new COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -527,8 +533,8 @@ namespace KNmMadepBD
         }
 
         /// <summary>
-        /// A dropped connection or a timeout leads to one reconnect and one retry. The statement
-        /// may already have run on the server before the failure, so it can run twice.
+        /// A dropped connection leads to one reconnect and one retry. A timeout leads to a reconnect
+        /// only, because the statement may already have run on the server.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
@@ -559,14 +565,9 @@ namespace KNmMadepBD
             }
             catch (TimeoutException ex)
             {
+                // The statement may have run before the reply was lost, so it is not sent again.
                 InicializaServer();
-                object[] varin = (object[])pDataIN;
-                object[] varout;
-
-                int varret = com.EjecutarSQL(varin, out varout, out pStError);
-
-                pDataOUT = varout;
-                return varret;
+                throw new COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {
@@ -579,7 +580,7 @@ namespace KNmMadepBD
 
         /// <summary>
         /// A faulted WCF channel throws when Close is called on it, so it is aborted instead. Only
-        /// the current channel is released; channels replaced by Set_Appserver are not.
+        /// the current channel is released here; Set_Appserver aborts the ones it replaces.
         /// </summary>
         public void Dispose()
         {

@@ -193,6 +193,9 @@ namespace KNmMadepBD.Tests
             Assert.Equal(DBNull.Value, madep.AS_ApplyUpdates("clientes", delta.ToString(), -1, out errores, ref dueno));
             Assert.Equal(0, errores);
             Assert.Equal(new object[] { 3L }, (object[])Sql(madep, "SELECT saldo FROM clientes WHERE nombre = ?", "Luis")[0]);
+            // Under Mono a dropped connection ends in a timeout: the updates are not sent again.
+            Reabrir("secreto");
+            Assert.Throws<COMException>(() => madep.AS_ApplyUpdates("clientes", delta.ToString(), -1, out errores, ref dueno));
             parametros = "Ana";
             madep.AS_Execute("clientes", "DELETE FROM clientes WHERE nombre = ?", ref parametros, ref dueno);
             Assert.Single(Sql(madep, "SELECT * FROM clientes"));
@@ -203,6 +206,11 @@ namespace KNmMadepBD.Tests
         {
             KNmMadep madep = ConClientes(Conectado());
             Reabrir("secreto");
+            object salida;
+            string error;
+            // Under Mono a dropped connection ends in a timeout: the statement is not sent again.
+            COMException ex = Assert.Throws<COMException>(() => madep.EjecutarSQL(new object[] { "DELETE FROM clientes" }, out salida, out error));
+            Assert.Contains("ingrese nuevamente", ex.Message);
             Assert.Equal(2, Sql(madep, "SELECT * FROM clientes").Length);
             Reabrir("secreto");
             object dueno = null;
@@ -211,9 +219,7 @@ namespace KNmMadepBD.Tests
             madep.AS_GetRecords("clientes", -1, out registros, 0, "", ref parametros, ref dueno);
             Assert.Equal(2, registros);
             Reabrir("otra");
-            object salida;
-            string error;
-            COMException ex = Assert.Throws<COMException>(() => madep.EjecutarSQL(new object[] { "SELECT 1" }, out salida, out error));
+            ex = Assert.Throws<COMException>(() => madep.EjecutarSQL(new object[] { "SELECT 1" }, out salida, out error));
             Assert.Equal("Usuario o clave incorrectos", ex.Message);
         }
 
