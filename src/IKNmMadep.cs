@@ -19,7 +19,7 @@ namespace KNmMadepBD
         /// Must be called before any other member, because it creates the channel that every call
         /// uses.
         /// </summary>
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string pStServidor, string pStPuerto);
 
         #endregion
 

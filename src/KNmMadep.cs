@@ -36,8 +36,8 @@ namespace KNmMadepBD
         /// connection drops and no retry is made.
         /// </summary>
         private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
-        private string g_valueA;
-        private string g_valueB;
+        private string g_Servidor;
+        private string g_Puerto;
 
         #region Constructor
 
@@ -55,7 +55,7 @@ namespace KNmMadepBD
         {
             // The channel must be recreated before logging in again. A faulted channel cannot be
             // reused, so calling login on the old one would fail again.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_Servidor, g_Puerto);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new COMException(g_Txterror);
@@ -65,17 +65,17 @@ namespace KNmMadepBD
 
         #region IKNmMadep Members
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string pStServidor, string pStPuerto)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_Servidor = pStServidor;
+            g_Puerto = pStPuerto;
             // The previous channel is aborted, as it may be faulted. The values are stored first
             // so that a later reconnect can use the same target.
             if (com != null)
             {
                 ((IClientChannel)com).Abort();
             }
-            com = new ServiceWrapper<ServiceReference.IAppServerService>(valueA, valueB).Channel;
+            com = new ServiceWrapper<ServiceReference.IAppServerService>(pStServidor, pStPuerto).Channel;
         }
 
         #endregion
