@@ -86,7 +86,7 @@ namespace KNmMadepBD
         /// This handler is never attached to any channel event, so a fault is only noticed when the
         /// next call throws.
         /// </summary>
-        private void OnChannelFaulted(object sender, System.EventArgs e)
+        private void OnChannelFaulted(object sender, EventArgs e)
         {
         }
 
@@ -110,7 +110,7 @@ namespace KNmMadepBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 // The retry sends the OwnerData produced by the failed attempt, not necessarily
                 // the value the caller passed in.
@@ -163,14 +163,14 @@ namespace KNmMadepBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 object AS_GetRecordsRet = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref vParams, ref OwnerData);
                 Params = "";
                 return AS_GetRecordsRet;
             }
-            catch (TimeoutException ex)
+            catch (TimeoutException)
             {
                 InicializaServer();
                 object AS_GetRecordsRet = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref vParams, ref OwnerData);
@@ -200,7 +200,7 @@ namespace KNmMadepBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_DataRequest(ProviderName, vData);
@@ -227,7 +227,7 @@ namespace KNmMadepBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_GetProviderNames();
@@ -252,7 +252,7 @@ namespace KNmMadepBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_GetParams(ProviderName, ref OwnerData);
@@ -278,7 +278,7 @@ namespace KNmMadepBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
@@ -552,7 +552,7 @@ namespace KNmMadepBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 object[] varin = (object[])pDataIN;
