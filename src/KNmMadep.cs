@@ -101,10 +101,9 @@ namespace KNmMadepBD
             // unwrapped.
             try
             {
-                object AS_ApplyUpdatesRet = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 // A null result is returned as DBNull so the COM client receives a Null variant
                 // rather than an empty one.
-                return AS_ApplyUpdatesRet == null ? DBNull.Value : AS_ApplyUpdatesRet;
+                return com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData) ?? DBNull.Value;
             }
             catch (FaultException ex)
             {
@@ -115,8 +114,7 @@ namespace KNmMadepBD
                 // The retry sends the OwnerData produced by the failed attempt, not necessarily
                 // the value the caller passed in.
                 InicializaServer();
-                object AS_ApplyUpdatesRet = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                return AS_ApplyUpdatesRet == null ? DBNull.Value : AS_ApplyUpdatesRet;
+                return com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData) ?? DBNull.Value;
             }
             catch (TimeoutException ex)
             {
@@ -144,8 +142,7 @@ namespace KNmMadepBD
                 Params = "";
             }
             object[] vParams;
-            // The DBNull test can never matter here, because an object[] is never DBNull.
-            if (Params is object[] && !(Params is DBNull))
+            if (Params is object[])
             {
                 vParams = (object[])Params;
             }
@@ -336,9 +333,8 @@ namespace KNmMadepBD
                 // The input is stored before the call so that a failed attempt can still be
                 // replayed by InicializaServer.
                 g_data_in = p_data_in;
-                object[] varin = (object[])p_data_in;
                 object[] varout;
-                int varret = com.ProgramLogin(varin, out varout, out p_txtError);
+                int varret = com.ProgramLogin((object[])p_data_in, out varout, out p_txtError);
                 p_data_out = varout;
                 return varret;
             }
@@ -458,9 +454,8 @@ namespace KNmMadepBD
         {
             try
             {
-                object[] varin = (object[])pArrPrograma;
                 object[] varout;
-                com.BuscarPathProgramaArreglo(varin, pStParams, pStTipUsua, pStCodUsua, out varout);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out varout);
                 pDataOUT = varout;
             }
             catch (FaultException ex)
@@ -485,9 +480,7 @@ namespace KNmMadepBD
         {
             try
             {
-                object[] varin = (object[])pDataIN;
-                int varret = com.GenerarRMT(varin);
-                return varret;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -511,8 +504,7 @@ namespace KNmMadepBD
         {
             try
             {
-                object[] varin = (object[])pDataIN;
-                com.AsignaEmpresa(varin);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -540,10 +532,9 @@ namespace KNmMadepBD
         {
             try
             {
-                object[] varin = (object[])pDataIN;
                 object[] varout;
 
-                int varret = com.EjecutarSQL(varin, out varout, out pStError);
+                int varret = com.EjecutarSQL((object[])pDataIN, out varout, out pStError);
 
                 pDataOUT = varout;
                 return varret;
@@ -555,10 +546,9 @@ namespace KNmMadepBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                object[] varin = (object[])pDataIN;
                 object[] varout;
 
-                int varret = com.EjecutarSQL(varin, out varout, out pStError);
+                int varret = com.EjecutarSQL((object[])pDataIN, out varout, out pStError);
 
                 pDataOUT = varout;
                 return varret;
